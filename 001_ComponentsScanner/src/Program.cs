@@ -1,12 +1,10 @@
 using System.Diagnostics;
 using System.Globalization;
 using Core;
-using Core.Extensions;
 using Core.Models;
 using Core.RegistryRepair;
 using Core.Report;
 using Core.Utils;
-using Core.Warnings;
 using NLog;
 using Registry;
 using Registry.Cells.Interfaces;
@@ -179,7 +177,7 @@ internal class Program
         if (hive.LoadedHive.HiveType != HiveTypeEnum.Components && hive.LoadedHive.HiveType != HiveTypeEnum.Other)
         {
             Logger.Error(Strings.ResourceManager.GetString(nameof(Strings.UnsupportedHive), cultureInfo),
-                hive.LoadedHive.HiveType.GetDescriptionFromEnumValue());
+                Utils.GetEnumDescription(hive.LoadedHive.HiveType));
             Console.WriteLine("Press any key to continue. . .");
             Console.ReadKey(true);
             return;

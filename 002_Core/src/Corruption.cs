@@ -15,7 +15,8 @@ namespace Core
             ValueName,
             DataType,
             ValueData,
-            Generic
+            Generic,
+            NoCorruption
         }
 
         public Corruption(string description)

@@ -196,7 +196,7 @@ namespace Core
 
         public List<IWarning> WarningList { get; }
 
-        private ITransaction _transaction;
+        private ITransactionTracer _transaction;
 
         public WarningsHelper(ComponentsHive hive)
         {

@@ -21,7 +21,7 @@ public class FilesystemScanner
     private readonly string _winsxsPath;
     private readonly List<IWarning> _warningList;
     private readonly List<string> _winsxsComponentDirNames;
-    private ITransaction _transaction;
+    private ITransactionTracer _transaction;
     private readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
     public FilesystemScanner(ComponentsHive registryHive)

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using AutoMapper;
-using Core.ComponentsScanner;
+using ComponentsScanner;
 using Registry;
 using Core.Utils;
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Core.Models.Database;
-using Core.Services.Database;
 using F23.StringSimilarity;
 using NLog;
 using Registry.Abstractions;

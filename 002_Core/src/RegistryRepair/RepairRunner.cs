@@ -33,8 +33,12 @@ namespace Core.RegistryRepair
         {
             switch (repair)
             {
-                case RepairType.BAD_DATABASE:
+                case RepairType.ERROR_BADDB:
                     _repairsToRun.Add(new BadDbRepair(_hive));
+                    break;
+
+                case RepairType.TEST:
+                    _repairsToRun.Add(new TestRepair(_hive));
                     break;
 
                 default:
