@@ -10,7 +10,7 @@ namespace Core
 {
     internal class ComponentsDbService
     {
-        private const string baseUrl = "https://componentsdb.example/api";
+        private static readonly string baseUrl = Environment.GetEnvironmentVariable("COMPONENTSDB_URL") ?? "https://componentsdb.example/api";
 
         private readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
@@ -41,7 +41,8 @@ namespace Core
                 searchValueData = false,
                 searchValueName = false,
                 limit = 1,
-                exactMatch = true
+                exactMatch = true,
+                keyType = Models.Database.SearchDto.SearchKeyType.All
             };
 
             var response = await client.PostAsJsonAsync($"{baseUrl}/Search", searchDto, token);

@@ -22,7 +22,7 @@ namespace Core
         private static Logger Logger = LogManager.GetCurrentClassLogger();
 
         private static readonly RecyclableMemoryStreamManager manager = new();
-        private const string url = "https://componentsdb.jalririo.com/api/Submissions"; 
+        private static readonly string url = (Environment.GetEnvironmentVariable("COMPONENTSDB_URL") ?? "https://componentsdb.jalririo.com/api") + "/Submissions";
         private static HttpClient _client;
 
         public static async Task<bool> UploadComponentsHive(SerializableComponents? hive)

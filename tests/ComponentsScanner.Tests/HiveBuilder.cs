@@ -37,6 +37,7 @@ public class HiveBuilder
         Environment.SetEnvironmentVariable("HOME", TestFolder);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
         Environment.SetEnvironmentVariable("windir", Path.Combine(TestFolder, "Windows"));
+        Environment.SetEnvironmentVariable("COMPONENTSDB_URL", $"http://127.0.0.1:{ComponentsDb.Port}/api");
         Directory.CreateDirectory(Path.Combine(TestFolder, "Desktop"));
         Directory.CreateDirectory(Path.Combine(TestFolder, ".local", "share"));
         Directory.CreateDirectory(Path.Combine(TestFolder, "Windows") + @"\winsxs");
@@ -51,16 +52,17 @@ public class HiveBuilder
     /// <summary>
     /// A well-formed COMPONENTS hive with an entry for each of Names in every area the scan checks.
     /// </summary>
-    public static HiveBuilder Components()
+    public static HiveBuilder Components(params string[] names)
     {
+        names = names.Length == 0 ? Names : names;
         var builder = new HiveBuilder();
         var root = builder.RootKey;
         root.Sub("ServicingStackVersions").String("10.0.19041.1220", "2023/5/1:10:20:30 10.0.19041.1220");
         root.Sub("Installers");
         root.Sub("ccpinterface");
-        for (var i = 0; i < Names.Length; i++)
+        for (var i = 0; i < names.Length; i++)
         {
-            var name = Names[i];
+            var name = names[i];
             var package = string.Format(Package, i);
             var packageData = Concat(new byte[8], $"Package_for_KB5005565~31bf3856ad364e35~amd64~~10.0.1.{i}.Update");
             root.Sub(@"CanonicalData\Catalogs\" + Thumbprint(name)).Binary("c!" + Deployment(name), new byte[] { 1 });
