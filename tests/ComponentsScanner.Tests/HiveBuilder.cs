@@ -27,7 +27,7 @@ public class HiveBuilder
     private readonly List<byte> _cells = new();
 
     /// <summary>
-    /// The test folder: HOME (so the Desktop and the storage folder) and windir point into it.
+    /// The test folder: HOME (so the Desktop and the storage folder), TMPDIR and windir point into it.
     /// </summary>
     public static readonly string TestFolder = Path.Combine(Path.GetTempPath(), "ComponentsScannerTests-" + Environment.ProcessId);
 
@@ -36,6 +36,7 @@ public class HiveBuilder
     {
         Environment.SetEnvironmentVariable("HOME", TestFolder);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+        Environment.SetEnvironmentVariable("TMPDIR", TestFolder);
         Environment.SetEnvironmentVariable("windir", Path.Combine(TestFolder, "Windows"));
         Environment.SetEnvironmentVariable("COMPONENTSDB_URL", $"http://127.0.0.1:{ComponentsDb.Port}/api");
         Directory.CreateDirectory(Path.Combine(TestFolder, "Desktop"));
