@@ -109,11 +109,12 @@ internal class Program
 
                 var currentPath = Environment.ProcessPath;
                 // The downloaded updater is started with "updatemode", the current executable path
-                // and the original arguments, so it can replace this file and relaunch it in the
-                // same way. This process returns at once so the file is no longer held open.
+                // and the original arguments, each quoted so a path with spaces stays one argument,
+                // so it can replace this file and relaunch it in the same way. This process returns
+                // at once so the file is no longer held open.
                 Process.Start(new ProcessStartInfo
                 {
-                    Arguments = $"updatemode \"{currentPath}\" " + string.Join(" ", args),
+                    Arguments = $"updatemode \"{currentPath}\" " + string.Join(" ", args.Select(arg => $"\"{arg}\"")),
                     CreateNoWindow = true,
                     FileName = updater.DownloadPath,
                     UseShellExecute = true
