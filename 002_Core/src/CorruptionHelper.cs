@@ -745,6 +745,7 @@ namespace Core
                         {
                             Logger.Debug(" Name regex timed out for value " + value.ValueName +
                                          " - assuming corrupt");
+                            corruptions.Add(new Corruption(Corruption.Type.ValueData, key, value));
                         }
                     }
                 }

@@ -57,6 +57,7 @@ namespace Core
             catch (FileNotFoundException e)
             {
                 Logger.Error(e, "Could not load hive as path is invalid");
+                LoadedHive = null;
             }
             catch (IOException)
             {
@@ -73,14 +74,19 @@ namespace Core
                 Logger.Info("Hive is currently in use, making backup copy");
                 var copyChild = transaction.StartChild("create-rawdisk-backup",
                     "Create a copy of the hive using RawDiskLib");
-                // Creates a zero-byte file that the copy overwrites; its path is kept so Dispose
-                // can remove it, even when the copy fails.
-                tempFilePath = Path.GetTempFileName();
+                // Creates a zero-byte file, once, that each copy overwrites; its path is kept so
+                // Dispose can remove it, even when the copy fails.
+                tempFilePath ??= Path.GetTempFileName();
 
                 Logger.Debug($"Temp file path: {tempFilePath}");
                 try
                 {
                     RawDiskUtils.CopyFile(ExpandedFilePath, tempFilePath);
+                    LoadedHive = new RegistryHive(tempFilePath)
+                    {
+                        RecoverDeleted = false,
+                        FlushRecordListsAfterParse = false
+                    };
                 }
                 catch (Exception e)
                 {
@@ -93,11 +99,6 @@ namespace Core
                     copyChild.Finish();
                 }
 
-                LoadedHive = new RegistryHive(tempFilePath)
-                {
-                    RecoverDeleted = false,
-                    FlushRecordListsAfterParse = false
-                };
                 LoadedPath = tempFilePath;
             }
             catch (Exception e)
@@ -107,7 +108,8 @@ namespace Core
             }
 
 
-            // Covers the not-found case above, where no exception escapes but nothing was loaded.
+            // Covers the not-found case above, where no exception escapes but nothing was loaded,
+            // also on a reload after the file has gone.
             if (LoadedHive == null)
             {
                 Logger.Error("Hive was not loaded successfully");

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using NLog;
 using System.Net.Http;
 using System.Reflection;
@@ -18,12 +19,16 @@ namespace Core
     public class Updater
     {
         /// <summary>
-        /// Handler and client are static, so every Updater shares them and the constructor
-        /// reassigns the timeout and base address on the shared client.
+        /// Handler and client are static, so every Updater shares them; the timeout and base
+        /// address are set once here, as HttpClient rejects changes to them after a request.
         /// </summary>
         private static ProgressMessageHandler handler = new(new SocketsHttpHandler());
 
-        private static HttpClient Client = new(handler);
+        private static HttpClient Client = new(handler)
+        {
+            Timeout = TimeSpan.FromSeconds(300),
+            BaseAddress = new Uri("https://jalririo.com")
+        };
 
         private static Logger Logger = LogManager.GetCurrentClassLogger();
 
@@ -36,14 +41,8 @@ namespace Core
 
         private readonly string downloadDirectory = Path.Combine(Path.GetTempPath(), "jalririo");
 
-        /// <summary>
-        /// HttpClient rejects changes to Timeout or BaseAddress once it has sent a request, so a
-        /// second Updater built after a request throws here.
-        /// </summary>
         public Updater()
         {
-            Client.Timeout = TimeSpan.FromSeconds(300);
-            Client.BaseAddress = new Uri("https://jalririo.com");
             progressBarOptions = new()
             {
                 ProgressCharacter = '#',
@@ -143,16 +142,18 @@ namespace Core
 
             Directory.CreateDirectory(Path.GetDirectoryName(downloadLocation));
 
+            EventHandler<HttpProgressEventArgs>? onProgress = null;
             try
             {
                 using var progressBar = new ProgressBar(100, "Downloading update...", progressBarOptions);
 
-                // The lambda subscribes to the shared static handler and is never removed, so each
-                // call adds one more subscriber.
-                handler.HttpReceiveProgress += (sender, e) =>
+                // The lambda subscribes to the shared static handler and is removed again in
+                // finally, so each call ticks only its own progress bar.
+                onProgress = (sender, e) =>
                 {
                     progressBar.Tick(e.ProgressPercentage);
                 };
+                handler.HttpReceiveProgress += onProgress;
 
                 var response = await Client.GetAsync(downloadUri);
                 if (!response.IsSuccessStatusCode)
@@ -204,6 +205,10 @@ namespace Core
                 Logger.Error(e, "Failed to download and install update");
                 return false;
             }
+            finally
+            {
+                handler.HttpReceiveProgress -= onProgress;
+            }
         }
 
         /// <param name="runningFilePath">Path to running file</param>
@@ -216,7 +221,7 @@ namespace Core
             Logger.Debug("Starting copy loop");
             var count = 0;
             // Up to 10 tries, 500 ms apart (about 5 s), while the target is still locked by the
-            // exiting process. The restart below runs even when all 10 tries fail.
+            // exiting process. When all 10 tries fail, the old executable is not restarted.
             while (count < 10)
             {
                 try
@@ -236,10 +241,16 @@ namespace Core
                 }
             }
 
+            if (count == 10)
+            {
+                Logger.Error("Could not copy the update to " + runningFilePath + " as the file is still in use");
+                return;
+            }
+
             Logger.Debug("Copy completed, restarting app from original location " + runningFilePath);
             Process.Start(new ProcessStartInfo
             {
-                Arguments = string.Join(" ", args),
+                Arguments = string.Join(" ", args.Select(arg => $"\"{arg}\"")),
                 FileName = runningFilePath,
                 UseShellExecute = true
             });

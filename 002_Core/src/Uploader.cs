@@ -46,7 +46,7 @@ namespace Core
                     DisplayTimeInRealTime = false,
                     ForegroundColor = ConsoleColor.White
                 };
-                var progressBar = new ProgressBar(100, "Uploading...", opts);
+                using var progressBar = new ProgressBar(100, "Uploading...", opts);
 
 
 
@@ -116,12 +116,14 @@ namespace Core
             {
                 var host = new Uri(url).Host;
                 Logger.Warn($"Could not connect to {host} to upload the hive.\nThis may be due to an internet connection problem or temporary unavailability of the database server.");
+                uploadTransaction.Finish(e);
                 return false;
 
             }
             catch (Exception e)
             {
                 Logger.Error(e, "Failed to submit components data");
+                uploadTransaction.Finish(e);
                 return false;
             }
         }

@@ -205,8 +205,9 @@ namespace Core
 
             WarningList = new List<IWarning>();
 
-            // Becomes false when either DerivedData\Components or CanonicalData\Catalogs is
-            // missing or has no subkeys; in that case ScanForWarnings adds nothing.
+            // Becomes false when DerivedData\Components, CanonicalData\Catalogs or
+            // CanonicalData\Deployments is missing or has no subkeys; in that case ScanForWarnings
+            // adds nothing.
             _validHive = true;
 
             if (_registryHive.LoadedHive.GetKey(@"DerivedData\Components") == null ||
@@ -222,13 +223,23 @@ namespace Core
                 Logger.Debug("Cannot check missing catalog keys as parent key missing or no subkeys at all");
                 _validHive = false;
             }
+
+            if (_registryHive.LoadedHive.GetKey(@"CanonicalData\Deployments") == null ||
+                _registryHive.LoadedHive.GetKey(@"CanonicalData\Deployments").SubKeys == null)
+            {
+                Logger.Debug("Cannot check deployment keys as parent key missing or no subkeys at all");
+                _validHive = false;
+            }
         }
 
         public void ScanForWarnings()
         {
             _transaction = SentrySdk.StartTransaction("warning-scan", "scan-for-warnings");
-            // The early return leaves the transaction that was just started unfinished.
-            if (!_validHive) return;
+            if (!_validHive)
+            {
+                _transaction.Finish();
+                return;
+            }
 
             //Only scan for missing files etc. if hive is from host system
             if (_registryHive.hostHive)
@@ -249,8 +260,7 @@ namespace Core
             Logger.Info("Checking for malformed Deployment keys");
             var childSpan = _transaction.StartChild("check-deployment-keys");
 
-            // The constructor does not check CanonicalData\Deployments, so this line assumes that
-            // key exists.
+            // The constructor has checked that CanonicalData\Deployments exists.
             var deploymentKeys = _registryHive.LoadedHive.GetKey(@"CanonicalData\Deployments").SubKeys;
             string[] relevantKeyNames = { ".inf", "microsoft-w..-deployment", "microsoft-w..-foundation" };
 

@@ -45,7 +45,7 @@ public class HostScanTests
         Assert.Contains("== Missing Files ==\n" +
                         $@"{catalogs}/{Thumbprint("bar")}.cat (CanonicalData\Catalogs\{Thumbprint("bar")} exists but no corresponding file found in WinSxS)" + "\n" +
                         $@"{catalogs}/{Thumbprint("bar")}.cat (CanonicalData\Deployments\{Deployment("bar")} contains CatalogThumbprint value {Thumbprint("bar")} but no corresponding file found in WinSxS)", warnings);
-        Assert.Contains($@"%windir%\WinSxS\{Component("bar")}.manifest (Component directory {Component("bar")} exists without corresponding manifest)", warnings);
+        Assert.Contains($@"%windir%\WinSxS\Manifests\{Component("bar")}.manifest (Component directory {Component("bar")} exists without corresponding manifest)", warnings);
         Assert.Contains("== Missing Registry Keys ==\n" +
                         $@"CanonicalData\Catalogs\{Thumbprint("extra")} ({catalogs}/{Thumbprint("extra")}.cat exists but no corresponding CanonicalData\Catalogs key found)" + "\n" +
                         $@"DerivedData\Components\{extraComponent} (Directory {extraComponent} exists but no corresponding key found in DerivedData\Components)", warnings);

@@ -64,10 +64,12 @@ public class OfflineScanTests
         var builder = Components();
         builder.RootKey.SubKeys.RemoveAll(x => x.Name == "ccpinterface");
         builder.RootKey.Sub(@"DerivedData\VersionedIndex").SubKeys.Clear();
+        builder.RootKey.Sub("CanonicalData").SubKeys.RemoveAll(x => x.Name == "Deployments");
 
         var scan = await Scan.Run(builder.Write("critical"));
 
         var errors = scan.Section("Critical Errors");
+        Assert.Contains(@"Critical registry key ""COMPONENTS\CanonicalData\Deployments"" does not exist or could not be loaded", errors);
         Assert.Contains(@"Critical registry key ""COMPONENTS\ccpinterface"" does not exist or could not be loaded", errors);
         Assert.Contains(@"Critical registry key ""COMPONENTS\DerivedData\VersionedIndex"" exists but has no subkeys", errors);
     }

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Xunit;
 using static ComponentsScanner.Tests.HiveBuilder;
 
@@ -36,6 +37,28 @@ public class RepairTests
 
         var again = await Scan.Run(path);
         Assert.Empty(again.Corruptions);
+    }
+
+    [Fact]
+    public async Task FailedWriteIsAFailedRepairStageAndSkipsThePostStage()
+    {
+        var path = MismatchedHive("immutable");
+        var original = File.ReadAllBytes(path);
+        // Even root cannot write to an immutable file, so the repair's write fails.
+        Process.Start("chattr", new[] { "+i", path })!.WaitForExit();
+        try
+        {
+            var scan = await Scan.Run(path);
+
+            Assert.Equal(original, File.ReadAllBytes(path));
+            Assert.Contains("Repair Type: ERROR_BADDB\n    * Pre Repair Stage: Nothing to do\n" +
+                            "    * Repair Stage: Successfully updated primary and secondary sequence numbers to 6\n" +
+                            "    * Repair Stage: Failed to write repaired registry hive to disk\n\n", scan.Report.ReplaceLineEndings("\n"));
+        }
+        finally
+        {
+            Process.Start("chattr", new[] { "-i", path })!.WaitForExit();
+        }
     }
 
     [Fact]

@@ -108,7 +108,7 @@ public class FilesystemScanner
             if (!manifests.Contains(dir))
             {
                 Logger.Debug("Found directory {dir} without corresponding manifest", dir);
-                var missingFileWarning = new MissingFileWarning($@"%windir%\WinSxS\{dir}.manifest", $@"Component directory {dir} exists without corresponding manifest");
+                var missingFileWarning = new MissingFileWarning($@"%windir%\WinSxS\Manifests\{dir}.manifest", $@"Component directory {dir} exists without corresponding manifest");
                 _warningList.Add(missingFileWarning);
             }
         }

@@ -24,7 +24,7 @@ internal static class RawDiskUtils
     {
         // The handle is used only to ask for the file's cluster layout; the data itself comes from
         // the raw volume.
-        SafeFileHandle sourceFileHandle = Win32Helper.CreateFile(sourceFile,
+        using SafeFileHandle sourceFileHandle = Win32Helper.CreateFile(sourceFile,
             (FileAccess)FileReadAttributes, FileShare.ReadWrite, IntPtr.Zero,
             FileMode.Open, FileAttributes.Normal | (FileAttributes)FileFlagNoBuffering, IntPtr.Zero);
 

@@ -136,17 +136,21 @@ namespace Core.RegistryRepair
                 {
                     try
                     {
-                        // A failed or throwing write is only logged; the post stage still runs and
-                        // the run still reports Success.
+                        // A failed or throwing write is recorded as a failed repair stage and, like
+                        // a failed main stage, skips the post stage.
                         var writeSuccess = repair.WriteToDisk();
                         if (!writeSuccess)
                         {
                             Logger.Error("Failed to write repaired registry hive to disk");
+                            results[repair.Type].Add(new RepairResult(RepairResult.Stage.REPAIR) { Success = false, LogMessage = "Failed to write repaired registry hive to disk" });
+                            continue;
                         }
                     }
                     catch (Exception e)
                     {
                         Logger.Error(e, "Failed to write repaired registry hive to disk");
+                        results[repair.Type].Add(new RepairResult(RepairResult.Stage.REPAIR) { Success = false, LogMessage = "Failed to write repaired registry hive to disk" });
+                        continue;
                     }
 
                     // reload (if not last repair)

@@ -62,7 +62,7 @@ public class ReportGenerator
                 // The archive name comes from the old report's last write time. With overwrite
                 // set, an archive of the same name is replaced instead of throwing.
                 var archivedPath = Path.Combine(reportStorage,
-                    $"ComponentsScanner_{File.GetLastWriteTime(reportPath):MM_dd_yyyy_hh_mm_ss}.txt");
+                    $"ComponentsScanner_{File.GetLastWriteTime(reportPath):MM_dd_yyyy_HH_mm_ss}.txt");
 
                 Logger.Info($"Archiving previous report {reportPath} to {archivedPath}");
                 File.Move(reportPath, archivedPath, true);
