@@ -134,21 +134,24 @@ namespace Core.RegistryRepair
 
                 if (preResult.Success && result.Success)
                 {
+                    var writeSuccess = false;
                     try
                     {
-                        // A failed or throwing write is recorded as a failed repair stage and, like
-                        // a failed main stage, skips the post stage.
-                        var writeSuccess = repair.WriteToDisk();
+                        writeSuccess = repair.WriteToDisk();
                         if (!writeSuccess)
                         {
                             Logger.Error("Failed to write repaired registry hive to disk");
-                            results[repair.Type].Add(new RepairResult(RepairResult.Stage.REPAIR) { Success = false, LogMessage = "Failed to write repaired registry hive to disk" });
-                            continue;
                         }
                     }
                     catch (Exception e)
                     {
                         Logger.Error(e, "Failed to write repaired registry hive to disk");
+                    }
+
+                    // A failed or throwing write is recorded as a failed repair stage and, like a
+                    // failed main stage, skips the post stage.
+                    if (!writeSuccess)
+                    {
                         results[repair.Type].Add(new RepairResult(RepairResult.Stage.REPAIR) { Success = false, LogMessage = "Failed to write repaired registry hive to disk" });
                         continue;
                     }
