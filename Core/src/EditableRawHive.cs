@@ -1,23 +1,5 @@
 using System;
-using System.Net.Http;
-using System.Text;
-using System.IO;
-using System.IO.Compression;
-using System.Net.Http.Handlers;
-using Core.Filesystem;
-using Microsoft.Win32;
-using Newtonsoft.Json;
 using NLog;
-using RawDiskLib;
-using Registry;
-using Registry.Cells;
-using Sentry;
-using ShellProgressBar;
-using Vanara.PInvoke;
-using DirectoryInfo = System.IO.DirectoryInfo;
-using File = System.IO.File;
-using FileAccess = System.IO.FileAccess;
-using Process = System.Diagnostics.Process;
 
 namespace Core
 {
