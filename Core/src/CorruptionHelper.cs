@@ -44,7 +44,7 @@ namespace Core
             var cdcRegex = new Regex(@"^[a-f0-9]{64}$", RegexOptions.Compiled | RegexOptions.Singleline,
                 TimeSpan.FromSeconds(10));
 
-            var s = new List<ValueTest>
+            var valueTests = new List<ValueTest>
             {
                 new()
                 {
@@ -63,7 +63,7 @@ namespace Core
                 }
             };
 
-            var corruptions = TestForCorruption(keysToTest, cdcRegex, s);
+            var corruptions = TestForCorruption(keysToTest, cdcRegex, valueTests);
 
             if (corruptions.Count > 0)
             {
@@ -86,7 +86,7 @@ namespace Core
                 @"^([a-f0-9\._-]{11}..[a-f0-9\._-]{11}|[a-z0-9\._-]{1,24})_[a-f0-9]{16}_([0-9]+\.){3}[0-9]+_[a-f0-9]{16}$",
                 RegexOptions.Compiled | RegexOptions.Singleline, TimeSpan.FromSeconds(10));
 
-            var s = new List<ValueTest>
+            var valueTests = new List<ValueTest>
             {
                 new()
                 {
@@ -194,7 +194,7 @@ namespace Core
                 }
             };
 
-            var corruptions = TestForCorruption(keysToTest, cddRegex, s);
+            var corruptions = TestForCorruption(keysToTest, cddRegex, valueTests);
 
             if (corruptions.Count > 0)
             {
@@ -218,7 +218,7 @@ namespace Core
                 @"^(amd64|x86|wow64|msil|arm|ia64)_([a-z0-9\.-]+_(_)?)+[a-f0-9]{16}(_([0-9]+\.){3}[0-9]+)?_((none|[a-z]{2,3}(-\.\.)?-[a-z]{2,4})|[a-z\-]{3}..[a-z\-]{3})_[a-f0-9]{16}$",
                 RegexOptions.Compiled | RegexOptions.Singleline, TimeSpan.FromSeconds(10));
 
-            var s = new List<ValueTest>
+            var valueTests = new List<ValueTest>
             {
                 new()
                 {
@@ -351,7 +351,7 @@ namespace Core
                 },
             };
 
-            var corruptions = TestForCorruption(keysToTest, ddcRegex, s);
+            var corruptions = TestForCorruption(keysToTest, ddcRegex, valueTests);
 
             if (corruptions.Count > 0)
             {
@@ -374,13 +374,13 @@ namespace Core
 
             var totalCount = 0;
 
-            var qhdRegex = new Regex(
+            var familyRegex = new Regex(
                 @"^(amd64|x86|wow64|msil|arm|ia64)_([a-z0-9\.-]+_(_)?)+[a-f0-9]{16}(_([0-9]+\.){3}[0-9]+)?_((none|[a-z]{2,3}(-\.\.)?-[a-z]{2,4})|[a-z\-]{3}..[a-z\-]{3})_[a-f0-9]{16}$",
                 RegexOptions.Compiled | RegexOptions.Singleline, TimeSpan.FromSeconds(10));
 
-            #region QHDSubkeyValues
+            #region FamilyKeyValues
 
-            var qhdCollections = new List<ValueTest>
+            var familyValueTests = new List<ValueTest>
             {
                 new()
                 {
@@ -415,7 +415,7 @@ namespace Core
                 }
             };
 
-            var corruptions = TestForCorruption(keysToTest, qhdRegex, qhdCollections);
+            var corruptions = TestForCorruption(keysToTest, familyRegex, familyValueTests);
 
             corruptionList.AddRange(corruptions);
 
@@ -423,18 +423,18 @@ namespace Core
 
             #endregion
 
-            #region QHDSubkeys
+            #region FamilySubKeys
 
             Logger.Debug("Now scanning VI subkeys");
 
             // Only direct children of the tested keys are scanned at this level. Keys without
             // subkeys contribute nothing.
-            var qkeys = keysToTest.Where(x => x.SubKeys.Any()).SelectMany(x => x.SubKeys);
+            var familySubKeys = keysToTest.Where(x => x.SubKeys.Any()).SelectMany(x => x.SubKeys);
 
             var vMarkSubKeyNameTest = new Regex(@"^v!([0-9]+\.){3}[0-9]+$",
                 RegexOptions.Compiled | RegexOptions.Singleline, TimeSpan.FromSeconds(10));
 
-            #region QHDvCollection
+            #region vMarkCollection
 
             var vMark = new List<ValueTest>
             {
@@ -548,15 +548,15 @@ namespace Core
                 }
             };
 
-            #endregion vCollection
+            #endregion vMarkCollection
 
-            #region QHDfCollection
+            #region f256MarkCollection
 
-            var qhdfRegex = new Regex(
+            var f256SubKeyNameTest = new Regex(
                 @"^f256!([a-z0-9_\.-]+[a-z0-9\.-])(_loc)?(_[a-f0-9]{16})?$",
                 RegexOptions.Compiled | RegexOptions.Singleline, TimeSpan.FromSeconds(10));
 
-            var qhdfCollection = new List<ValueTest>
+            var f256Mark = new List<ValueTest>
             {
                 new()
                 {
@@ -593,26 +593,26 @@ namespace Core
                 }
             };
 
-            #endregion qhdCollection
+            #endregion f256MarkCollection
 
             // The v! subkeys are later checked against this same pattern, so only their values can
-            // fail. The same holds for the f256! subkeys against qhdfRegex.
-            var qhdvkeys = qkeys.Where(x => vMarkSubKeyNameTest.IsMatch(x.KeyName));
-            var qhdfkeys = qkeys.Where(x => qhdfRegex.IsMatch(x.KeyName));
+            // fail. The same holds for the f256! subkeys against f256SubKeyNameTest.
+            var vMarkSubKeys = familySubKeys.Where(x => vMarkSubKeyNameTest.IsMatch(x.KeyName));
+            var f256SubKeys = familySubKeys.Where(x => f256SubKeyNameTest.IsMatch(x.KeyName));
             // Except subtracts the v! keys first and then the f256! keys. Whatever is left matched
             // neither name pattern and is reported as a KeyName corruption without any value
-            // checks. These are lazy queries, so qkeys is enumerated again on each use.
-            var qhdremaining = qkeys.Except(qhdvkeys).Except(qhdfkeys);
+            // checks. These are lazy queries, so familySubKeys is enumerated again on each use.
+            var remainingSubKeys = familySubKeys.Except(vMarkSubKeys).Except(f256SubKeys);
 
-            // Check any QHD subkeys that do not begin with 'f256!' or 'v!'
+            // Check any family subkeys that do not begin with 'f256!' or 'v!'
 
-            #region QHDInvalidStart
+            #region InvalidStart
 
             var corruptSubkeyNames = new List<Corruption>();
 
-            if (qhdremaining.Any())
+            if (remainingSubKeys.Any())
             {
-                foreach (var key in qhdremaining)
+                foreach (var key in remainingSubKeys)
                     corruptSubkeyNames.Add(new Corruption(Corruption.Type.KeyName, key));
 
                 corruptionList.AddRange(corruptSubkeyNames);
@@ -620,25 +620,25 @@ namespace Core
                 totalCount += corruptSubkeyNames.Count;
             }
 
-            #endregion qhdInvalidStart
+            #endregion InvalidStart
 
             // The results of each stage are added to corruptionList as soon as they are ready, and
             // totalCount adds them up. The return value reflects all three stages: root values,
             // leftover subkey names, and the v!/f256! subkeys.
-            var vMarkSubKeyCorruptions = TestForCorruption(qhdvkeys, vMarkSubKeyNameTest, vMark);
+            var vMarkSubKeyCorruptions = TestForCorruption(vMarkSubKeys, vMarkSubKeyNameTest, vMark);
 
             corruptionList.AddRange(vMarkSubKeyCorruptions);
 
             totalCount += vMarkSubKeyCorruptions.Count;
 
-            var qhdfInvalidSubkeys =
-                TestForCorruption(qhdfkeys, qhdfRegex, qhdfCollection);
+            var f256SubKeyCorruptions =
+                TestForCorruption(f256SubKeys, f256SubKeyNameTest, f256Mark);
 
-            corruptionList.AddRange(qhdfInvalidSubkeys);
+            corruptionList.AddRange(f256SubKeyCorruptions);
 
-            totalCount += qhdfInvalidSubkeys.Count;
+            totalCount += f256SubKeyCorruptions.Count;
 
-            #endregion QHDSubkeys
+            #endregion FamilySubKeys
 
             if (totalCount > 0)
             {
