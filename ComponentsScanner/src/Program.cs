@@ -101,8 +101,8 @@ internal class Program
 
             Console.WriteLine(
                 $"New update available (v{update!.VersionMajor}.{update.VersionMinor}.{update.VersionPatch}). Downloading and installing now, please wait. . .");
-            var downloadSucces = await updater.DownloadUpdate();
-            if (downloadSucces)
+            var downloadSuccess = await updater.DownloadUpdate();
+            if (downloadSuccess)
             {
                 //No need to continue execution
                 Logger.Debug("Download complete. Starting app again in update mode...");

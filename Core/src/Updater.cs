@@ -137,8 +137,8 @@ namespace Core
             Logger.Debug($"Starting update download from {downloadUri}");
             // A fresh GUID per download, so FileMode.CreateNew below never collides with an
             // earlier file, and "Update" in the name lets CleanupDownloads find it.
-            var file_name = $"ComponentsScannerUpdate_{Guid.NewGuid():N}.exe";
-            var downloadLocation = Path.Combine(downloadDirectory, file_name);
+            var fileName = $"ComponentsScannerUpdate_{Guid.NewGuid():N}.exe";
+            var downloadLocation = Path.Combine(downloadDirectory, fileName);
 
             Directory.CreateDirectory(Path.GetDirectoryName(downloadLocation));
 

@@ -41,7 +41,7 @@ public class FilesystemScanner
         _transaction = SentrySdk.StartTransaction("filesystem-scan", "scan-filesystem");
             
         ScanCanonicalDataCatalogs();
-        ScanMissingDeploymentKeys();
+        ScanMissingComponentKeys();
         CheckFMarkCount();
         CheckManifests();
 
@@ -120,7 +120,7 @@ public class FilesystemScanner
     /// Reports component directories with no key under DerivedData\Components; the reverse is not
     /// checked.
     /// </summary>
-    private void ScanMissingDeploymentKeys()
+    private void ScanMissingComponentKeys()
     {
         var spanLog = _transaction.StartChild("missing-deployment-keys");
         Logger.Info(@"Checking WinSxS components against DerivedData\Components");
@@ -221,8 +221,8 @@ public class FilesystemScanner
         var dirNames = Directory.GetDirectories(_winsxsPath).Select(Path.GetFileName).ToList();
         // Keeps only names shaped like component directories, for example architecture, name, key
         // token, version, culture and hash; other folders in WinSxS are ignored.
-        var deploymentKeyRegex = new Regex("^(amd64|x86|wow64|msil|arm|ia64)_([a-z0-9\\.-]+_(_)?)+[a-f0-9]{16}(_([0-9]+\\.){3}[0-9]+)?_((none|[a-z]{2,3}(-\\.\\.)?-[a-z]{2,4})|[a-z\\-]{3}..[a-z\\-]{3})_[a-f0-9]{16}$", RegexOptions.Compiled | RegexOptions.Singleline, TimeSpan.FromSeconds(10));
-        return dirNames.Where(x => deploymentKeyRegex.IsMatch(x)).ToList();
+        var componentDirRegex = new Regex("^(amd64|x86|wow64|msil|arm|ia64)_([a-z0-9\\.-]+_(_)?)+[a-f0-9]{16}(_([0-9]+\\.){3}[0-9]+)?_((none|[a-z]{2,3}(-\\.\\.)?-[a-z]{2,4})|[a-z\\-]{3}..[a-z\\-]{3})_[a-f0-9]{16}$", RegexOptions.Compiled | RegexOptions.Singleline, TimeSpan.FromSeconds(10));
+        return dirNames.Where(x => componentDirRegex.IsMatch(x)).ToList();
     }
 
     private List<string> GetManifests()

@@ -22,8 +22,8 @@ namespace Core.RegistryRepair
         
         public BadDbRepair(ComponentsHive hive) : base(hive)
         {
-            // Edits are made on a copy built from the loaded hive bytes; nothing reaches the file
-            // until WriteToDisk runs.
+            // Edits are made in the loaded hive's own byte array, which EditableRawHive does not
+            // copy; nothing reaches the file until WriteToDisk runs.
             _editableRawHive = new EditableRawHive(_hive.LoadedHive.FileBytes);
         }
 

@@ -85,9 +85,8 @@ public static class Utils
         {
             if (dataBytes.Length > 0)
             {
-                var dataBytesBigEndian = dataBytes;
-                Array.Reverse(dataBytesBigEndian);
-                return BitConverter.ToUInt32(dataBytesBigEndian, 0).ToString();
+                Array.Reverse(dataBytes);
+                return BitConverter.ToUInt32(dataBytes, 0).ToString();
             }
 
             return BitConverter.ToUInt32(dataBytes).ToString();
